@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Badminton.Utility
+{
+    public enum DistanceCalcMode { Linear, Exponential }
+}

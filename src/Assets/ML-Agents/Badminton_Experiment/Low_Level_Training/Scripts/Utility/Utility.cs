@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Experiment_Low_Level_Training
+{
+    public enum DistanceCalcMode { Linear, Exponential }
+}

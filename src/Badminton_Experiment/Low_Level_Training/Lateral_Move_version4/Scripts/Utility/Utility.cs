@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Low_Level_Training.Lateral_Move_version4
+{
+    public enum DistanceCalcMode { Linear, Exponential }
+}

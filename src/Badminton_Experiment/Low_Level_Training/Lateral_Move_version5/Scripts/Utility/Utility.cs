@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Low_Level_Training.Lateral_Move_version5
+{
+    public enum DistanceCalcMode { Linear, Exponential }
+}
