@@ -6,7 +6,6 @@ using Unity.MLAgents.Actuators;
 using UnityEngine.InputSystem;
 using Unity.MLAgentsExamples;
 using Unity.MLAgents.Policies;
-using Unity.Barracuda;
 using System.Linq;
 
 namespace Low_Level_Training.Lateral_Move_version9

@@ -1,3 +1,5 @@
+using Low_Level_Training.Hit_Forward;
+
 namespace Experiment_Low_Level_Training
 {
     using Unity.MLAgents;

@@ -5,7 +5,6 @@ using Unity.MLAgents.Sensors;
 using UnityEngine;
 using Unity.MLAgentsExamples;
 using Unity.MLAgents.Policies;
-using UnityEngine.SocialPlatforms;
 
 namespace Low_Level_Training.Rover_Locate_Arm
 {

@@ -3,8 +3,6 @@ using Unity.MLAgents;
 using Unity.MLAgentsExamples;
 using Unity.MLAgents.Sensors;
 using Unity.MLAgents.Actuators;
-using RL.Utility;
-using RL.Utility.Plot;
 using UnityEngine;
 using TMPro;
 

@@ -2,7 +2,6 @@ using Unity.MLAgents.Actuators;
 using Unity.MLAgents;
 using UnityEngine;
 using Unity.MLAgents.Policies;
-using Pose = UnityEngine.Pose;
 using Unity.MLAgentsExamples;
 using Unity.MLAgents.Sensors;
 

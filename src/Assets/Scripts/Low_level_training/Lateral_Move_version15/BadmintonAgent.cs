@@ -4,7 +4,6 @@ using Unity.MLAgents.Actuators;
 using Unity.MLAgents.Sensors;
 using Unity.MLAgentsExamples;
 using Unity.MLAgents.Policies;
-using UnityEngine.UI;
 using TMPro;
 
 namespace Low_Level_Training.Lateral_Move_version15

@@ -4,17 +4,11 @@ using TMPro;
 using Unity.MLAgents;
 using Unity.MLAgents.Actuators;
 using Unity.MLAgents.Sensors;
-using Unity.MLAgents.Sensors.Reflection;
 using Unity.MLAgentsExamples;
-using Unity.VisualScripting;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using Ball = Unity.MLAgentsExamples.Ball;
 using BodyPart = Unity.MLAgentsExamples.BodyPart;
-using Force = Badminton.Utility.Force;
-using Plane = Badminton.Utility.Plane;
 using Quaternion = UnityEngine.Quaternion;
-using Unity.Collections;
 using Unity.MLAgents.Policies;
 
 namespace High_Level_Training.Rally_HRL_version1

@@ -8,7 +8,6 @@ using Unity.MLAgents.Policies;
 using Unity.MLAgentsExamples;
 #region consider
 
-using Unity.MLAgents.Sensors.Reflection;
 #endregion
 
 namespace Low_Level_Training.Lateral_Move.Rigid {
