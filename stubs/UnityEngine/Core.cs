@@ -82,6 +82,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
     }

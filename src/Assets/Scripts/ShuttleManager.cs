@@ -14,7 +14,7 @@ namespace Badminton_Shrink
         public float InitialSpeed
         {
             get { return initialSpeed; }
-            set { initialSpeed = value; }
+            set { initialSpeed = value; FlyTime = 0; }
         }
         private const float ratio = 0.4f;
         private const float slowTime = 0.6f;

@@ -187,7 +187,7 @@ namespace Low_Level_Training.Net
         {
             if (penalizeMovement)
             {
-                GetPenaltyFromJointMovement();
+                AddReward(GetPenaltyFromJointMovement());
             }
 
             if (shuttle.transform.localPosition.y < 0)

@@ -196,7 +196,7 @@ namespace Low_Level_Training.Rover_Locate_Arm
 		{
 			if (penalizeMovement)
 			{
-				GetPenaltyFromJointMovement();
+				AddReward(GetPenaltyFromJointMovement());
 			}
 
 			//shuttle out of court

@@ -195,7 +195,7 @@ namespace Low_Level_Training.Target
 		{
 			if (penalizeMovement)
 			{
-				GetPenaltyFromJointMovement();
+				AddReward(GetPenaltyFromJointMovement());
 			}
 
 			//shuttle out of court

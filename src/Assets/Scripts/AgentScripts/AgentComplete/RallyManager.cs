@@ -70,6 +70,8 @@ namespace Low_Level_Training.Rally_Translate
                 this.agent1.EndEpisode();
                 this.agent2.EndEpisode();
 
+                this.RallyLength = 0;
+                this.CurrentRacket = this.racket1;
                 InitializeShuttleWithRandomPosition();
             }
         }
