@@ -92,6 +92,12 @@ namespace BadmintonExample
             ["grip"] = ("handR", new Vector3(0.05f, 0f, 0f)),
         };
 
+        // Agents whose shuttle drops in front of them instead of being served from the opponent court.
+        private static readonly string[] droppingAgents =
+        {
+            "Net", "Locate_Arm", "Target", "Rover_Locate_Arm", "All_In_One", "Hit_Forward", "Experiment_Low_Level_Training"
+        };
+
         // Working values for serialized numbers that default to 0.
         private static readonly Dictionary<string, float> numbers = new Dictionary<string, float>
         {
@@ -191,8 +197,9 @@ namespace BadmintonExample
             body.AddComponent<JointDriveController>().maxJointForceLimit = 400f;
             player.Cube = Child(body, "OrientationCube", Vector3.zero);
             player.Cube.AddComponent<OrientationCubeController>();
-            player.SpawnArea = Child(Root, $"SpawnArea{index + 1}", new Vector3(0f, 1.5f, index == 0 ? 4f : -4f));
-            player.SpawnArea.transform.localScale = new Vector3(2f, 1f, 1f);
+            var dropped = droppingAgents.Contains(agentType.Namespace.Split('.').Last());
+            player.SpawnArea = Child(Root, $"SpawnArea{index + 1}", dropped ? new Vector3(0.7f, 2.5f, -3.2f) : new Vector3(0f, 1.5f, index == 0 ? 4f : -4f));
+            player.SpawnArea.transform.localScale = dropped ? new Vector3(0.4f, 1f, 0.4f) : new Vector3(2f, 1f, 1f);
             player.Target = Child(Root, $"Target{index + 1}", new Vector3(0f, 0f, index == 0 ? 4f : -4f));
             player.Target.transform.localScale = new Vector3(1f, 0.5f, 1f);
             Players.Add(player);
@@ -221,7 +228,7 @@ namespace BadmintonExample
                 Shuttle.tag = "Shuttle";
                 Shuttle.AddComponent<SphereCollider>().radius = 0.05f;
                 Shuttle.GetComponent<SphereCollider>().isTrigger = true;
-                Shuttle.AddComponent<Rigidbody>().mass = 0.005f;
+                Shuttle.AddComponent<Rigidbody>();
             }
             return Shuttle.GetComponent(type) ?? Shuttle.AddComponent(type);
         }
