@@ -137,6 +137,10 @@ namespace BadmintonExample
             }
             var scene = new SceneBuilder(options ?? new SceneOptions());
             var sizes = Environments[environment];
+            if (environment.EndsWith("_Mirror"))
+            {
+                scene.Root.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            }
             if (typeof(Agent).IsAssignableFrom(type))
             {
                 scene.AddPlayer(type, sizes);
