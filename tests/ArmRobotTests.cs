@@ -20,7 +20,6 @@ namespace BadmintonTests
             scene.Tick();
             scene.RunUntil(() => scene.Shuttle.localPosition.z < -1.5f, "the serve crossing the net");
             scene.Swing(0, scene.Scene.Players[0].Side.transform.TransformDirection(swing));
-            scene.Tick();
             Assert.True(racket.Hit);
             rewarded(scene.Agent.GetCumulativeReward() - before);
             return (scene, shuttle, racket);
@@ -86,12 +85,10 @@ namespace BadmintonTests
 
             scene.RunUntil(() => scene.Shuttle.position.z < -1.5f, "the serve crossing the net");
             scene.Swing(0, new Vector3(0f, 2f, 4f));
-            scene.Tick();
             Assert.True(rackets[0].Hit);
             Assert.False(rackets[1].Hit);
             scene.RunUntil(() => scene.Shuttle.position.z > 1.5f, "the return crossing the net");
             scene.Swing(1, new Vector3(0f, 2f, -4f));
-            scene.Tick();
             Assert.True(rackets[1].Hit);
             scene.RunToEpisodeEnd(leader);
 
@@ -133,7 +130,6 @@ namespace BadmintonTests
 
             scene.Tick(30);
             scene.Swing(0, new Vector3(0f, 3f, 4f));
-            scene.Tick();
             Assert.Equal(10f, shuttle.InitialSpeed, 4);
             scene.Tick(14);
             Assert.Equal(7f, scene.ShuttleRigid.velocity.magnitude, 3);

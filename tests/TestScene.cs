@@ -48,28 +48,34 @@ namespace BadmintonTests
             }
         }
 
-        // Places a player's racket where the shuttle will be after the next step, swinging with the given velocity.
+        // Swings a player's racket through the shuttle's path for one step with the given velocity: the racket
+        // is placed where the shuttle will be after the step, then goes back to the hand, still.
         public void Swing(int player, Vector3 swing)
         {
             var racket = Scene.Players[player].Racket;
+            var rigid = racket.GetComponent<Rigidbody>();
+            var held = racket.transform.localPosition;
             racket.transform.position = Shuttle.position + ShuttleRigid.velocity * Time.fixedDeltaTime;
-            racket.GetComponent<Rigidbody>().velocity = swing;
+            rigid.velocity = swing;
+            PlayerLoop.Tick();
+            racket.transform.localPosition = held;
+            rigid.velocity = Vector3.zero;
         }
 
-        // Runs until the agent's current episode ends, calling observe after every step before that;
+        // Runs until the agent's current episode ends, calling observe before every step;
         // returns the reward the ending step gave.
         public float RunToEpisodeEnd(Agent agent, Action observe = null, int maxTicks = 3000)
         {
             var ended = agent.Episodes.Count;
             for (var i = 0; i < maxTicks; i++)
             {
+                observe?.Invoke();
                 var before = agent.GetCumulativeReward();
                 PlayerLoop.Tick();
                 if (agent.Episodes.Count > ended)
                 {
                     return agent.Episodes[ended].Reward - before;
                 }
-                observe?.Invoke();
             }
             throw new XunitException("the episode never ended");
         }

@@ -26,7 +26,7 @@ public class ShuttleBehaviour_Test : MonoBehaviour
         }
     }
 
-    private void FixedUpdate()
+    private void Update()
     {
         if (flyTime >= slowTime)
         {
