@@ -191,7 +191,9 @@ namespace BadmintonExample
             var player = new Player { Side = Child(Root, $"Side{index + 1}", Vector3.zero) };
             player.Side.transform.localRotation = Quaternion.Euler(0f, 180f * index, 0f);
             var isArmRobot = agentType.Namespace == "Badminton_Shrink";
-            var body = Child(player.Side, agentType.Name, isArmRobot ? new Vector3(0f, 0f, -3f) : new Vector3(0f, 0.9f, -3.5f));
+            var body = Child(Root, agentType.Name, Vector3.zero);
+            body.transform.position = player.Side.transform.TransformPoint(isArmRobot ? new Vector3(0f, 0f, -3f) : new Vector3(0f, 0.9f, -3.5f));
+            body.transform.rotation = player.Side.transform.rotation;
             player.Agent = (Agent)body.AddComponent(agentType);
             var parameters = body.AddComponent<BehaviorParameters>();
             parameters.BehaviorType = options.BehaviorType;
@@ -246,7 +248,7 @@ namespace BadmintonExample
                 var racket = Child(holder, "Racket", isArmRobot ? new Vector3(0f, 0.3f, 0.2f) : new Vector3(0f, 0f, 0.3f));
                 racket.tag = "Racket";
                 var box = racket.AddComponent<BoxCollider>();
-                box.size = new Vector3(0.5f, 0.5f, 0.5f);
+                box.size = new Vector3(0.3f, 0.3f, 0.3f);
                 box.isTrigger = true;
                 racket.AddComponent<Rigidbody>().isKinematic = true;
                 Child(racket, "RacketHead", new Vector3(0f, 0f, 0.2f));
