@@ -88,8 +88,6 @@ namespace UnityEngine
             return AngleAxis(y, 1) * AngleAxis(x, 0) * AngleAxis(z, 2);
         }
 
-        public static Quaternion Euler(Vector3 angles) => Euler(angles.x, angles.y, angles.z);
-
         private static Quaternion AngleAxis(float degrees, int axis)
         {
             var half = degrees * Mathf.Deg2Rad * 0.5f;
@@ -151,7 +149,6 @@ namespace UnityEngine
         public const float Rad2Deg = (float)(180.0 / Math.PI);
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Exp(float f) => (float)Math.Exp(f);
