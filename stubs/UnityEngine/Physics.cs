@@ -152,10 +152,11 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         public Color startColor { get; private set; }
-        public int PlayCount { get; private set; }
         public MainModule main => new MainModule(this);
 
-        public void Play() => PlayCount++;
+        public void Play()
+        {
+        }
 
         public struct MainModule
         {
