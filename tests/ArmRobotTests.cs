@@ -174,7 +174,7 @@ namespace BadmintonTests
             robot.SetJointForce(0f);
             robot.TranslateMove(0f, 1f);
 
-            var expected = Quaternion.Euler(0f, 0.5f * joint.angularYLimit, 0f);
+            var expected = Quaternion.Euler(0f, 0.5f * joint.angularYLimit.limit, 0f);
             Assert.Equal(expected.y, joint.targetRotation.y, 5);
             Assert.Equal(expected.w, joint.targetRotation.w, 5);
             Assert.Equal(50f, joint.slerpDrive.maximumForce, 4);

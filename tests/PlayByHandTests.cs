@@ -21,8 +21,8 @@ namespace BadmintonTests
             Assert.Equal(-0.45f, actions[8], 5);
             var spine = scene.Scene.Players[0].BodyParts["spine"].GetComponent<ConfigurableJoint>();
             var arm = scene.Scene.Players[0].BodyParts["armR"].GetComponent<ConfigurableJoint>();
-            var spineTarget = Quaternion.Euler(0f, 0f, spine.angularZLimit);
-            var armTarget = Quaternion.Euler(0f, 0f, Mathf.Lerp(-arm.angularZLimit, arm.angularZLimit, (1f - 0.45f) * 0.5f));
+            var spineTarget = Quaternion.Euler(0f, 0f, spine.angularZLimit.limit);
+            var armTarget = Quaternion.Euler(0f, 0f, Mathf.Lerp(-arm.angularZLimit.limit, arm.angularZLimit.limit, (1f - 0.45f) * 0.5f));
             Assert.Equal(spineTarget.z, spine.targetRotation.z, 5);
             Assert.Equal(armTarget.z, arm.targetRotation.z, 5);
             Assert.Equal(armTarget.w, arm.targetRotation.w, 5);
@@ -57,7 +57,7 @@ namespace BadmintonTests
 
             Assert.Equal(new[] { 0.5f, -0.5f, 1f }, scene.Agent.LastActions);
             var joint = scene.Scene.Players[0].Joint.GetComponent<ConfigurableJoint>();
-            Assert.Equal(Quaternion.Euler(0f, 0.5f * joint.angularYLimit, 0f).y, joint.targetRotation.y, 5);
+            Assert.Equal(Quaternion.Euler(0f, 0.5f * joint.angularYLimit.limit, 0f).y, joint.targetRotation.y, 5);
             Assert.Equal(0.25f * 100f, joint.slerpDrive.maximumForce, 4);
             Assert.Equal(start.z + 2f * Time.fixedDeltaTime, robot.position.z, 4);
         }

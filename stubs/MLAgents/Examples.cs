@@ -23,9 +23,9 @@ namespace Unity.MLAgentsExamples
 
         public void SetJointTargetRotation(float x, float y, float z)
         {
-            var xRot = Mathf.Lerp(joint.lowAngularXLimit, joint.highAngularXLimit, (x + 1f) * 0.5f);
-            var yRot = Mathf.Lerp(-joint.angularYLimit, joint.angularYLimit, (y + 1f) * 0.5f);
-            var zRot = Mathf.Lerp(-joint.angularZLimit, joint.angularZLimit, (z + 1f) * 0.5f);
+            var xRot = Mathf.Lerp(joint.lowAngularXLimit.limit, joint.highAngularXLimit.limit, (x + 1f) * 0.5f);
+            var yRot = Mathf.Lerp(-joint.angularYLimit.limit, joint.angularYLimit.limit, (y + 1f) * 0.5f);
+            var zRot = Mathf.Lerp(-joint.angularZLimit.limit, joint.angularZLimit.limit, (z + 1f) * 0.5f);
             joint.targetRotation = Quaternion.Euler(xRot, yRot, zRot);
         }
 

@@ -136,15 +136,20 @@ namespace UnityEngine
 
     public struct JointDrive
     {
-        public float maximumForce;
+        public float maximumForce { get; set; }
+    }
+
+    public struct SoftJointLimit
+    {
+        public float limit { get; set; }
     }
 
     public class ConfigurableJoint : Component
     {
-        public float lowAngularXLimit { get; set; } = -90f;
-        public float highAngularXLimit { get; set; } = 90f;
-        public float angularYLimit { get; set; } = 90f;
-        public float angularZLimit { get; set; } = 90f;
+        public SoftJointLimit lowAngularXLimit { get; set; } = new SoftJointLimit { limit = -90f };
+        public SoftJointLimit highAngularXLimit { get; set; } = new SoftJointLimit { limit = 90f };
+        public SoftJointLimit angularYLimit { get; set; } = new SoftJointLimit { limit = 90f };
+        public SoftJointLimit angularZLimit { get; set; } = new SoftJointLimit { limit = 90f };
         public Quaternion targetRotation { get; set; } = Quaternion.identity;
         public JointDrive slerpDrive { get; set; }
     }

@@ -15,12 +15,14 @@ namespace Badminton_Shrink
 
         public void SetJointRotation(float x, float y, float z)
         {
-            joint.targetRotation = Quaternion.Euler(x * joint.highAngularXLimit, y * joint.angularYLimit, z * joint.angularZLimit);
+            joint.targetRotation = Quaternion.Euler(x * joint.highAngularXLimit.limit, y * joint.angularYLimit.limit, z * joint.angularZLimit.limit);
         }
 
         public void SetJointForce(float force)
         {
-            joint.slerpDrive = new JointDrive { maximumForce = (force + 1f) * 0.5f * maxJointForce };
+            var drive = joint.slerpDrive;
+            drive.maximumForce = (force + 1f) * 0.5f * maxJointForce;
+            joint.slerpDrive = drive;
         }
 
         public void TranslateMove(float x, float z)
