@@ -124,8 +124,8 @@ namespace BadmintonExample
             Root = new GameObject("Environment");
             AddTrigger("Ground", new Vector3(0f, -1f, 0f), new Vector3(40f, 2f, 40f));
             AddTrigger("OpponentCourt", new Vector3(0f, -0.5f, 3.35f), new Vector3(6.1f, 1f, 6.7f));
-            AddTrigger("Net", new Vector3(0f, 5f, 0f), new Vector3(6.1f, 10f, 1.5f));
-            AddTrigger("CourtNet", new Vector3(0f, 0.775f, 0f), new Vector3(6.1f, 1.55f, 1.5f));
+            AddTrigger("Net", new Vector3(0f, 5f, 0f), new Vector3(6.1f, 10f, 0.02f));
+            AddTrigger("CourtNet", new Vector3(0f, 0.775f, 0f), new Vector3(6.1f, 1.55f, 0.02f));
         }
 
         public static SceneBuilder Build(string environment, SceneOptions options = null)

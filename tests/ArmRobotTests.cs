@@ -146,9 +146,15 @@ namespace BadmintonTests
             shuttle.OnShuttleLand.AddListener(() => landings++);
             scene.Tick();
 
-            scene.Shuttle.position = new Vector3(0f, 1f, -1f);
-            shuttle.ShootOnStart(new Vector3(0f, 0f, 10f));
-            scene.Tick(3);
+            scene.Shuttle.position = new Vector3(0f, 1.45f, -0.5f);
+            shuttle.ShootOnStart(new Vector3(0f, 30f, 30f));
+            scene.Tick();
+            Assert.True(scene.Shuttle.position.z > 0f);
+            Assert.False(shuttle.PassNet);
+
+            scene.Shuttle.position = new Vector3(0f, 1.45f, -0.5f);
+            shuttle.ShootOnStart(new Vector3(0f, 0f, 60f));
+            scene.Tick();
             Assert.True(shuttle.PassNet);
             Assert.Equal(1, netTouches);
             Assert.False(shuttle.ReachOpponentCourt);

@@ -39,12 +39,15 @@ namespace UnityEngine
 
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
 
+        internal Vector3 moved { get; private set; }
+
         internal void Step(float dt)
         {
             var force = pendingForce;
             var impulse = pendingImpulse;
             pendingForce = Vector3.zero;
             pendingImpulse = Vector3.zero;
+            moved = Vector3.zero;
             if (isKinematic)
             {
                 return;
@@ -59,7 +62,8 @@ namespace UnityEngine
                 v = v.normalized * maxLinearVelocity;
             }
             velocity = v;
-            position += v * dt;
+            moved = v * dt;
+            position += moved;
         }
     }
 
@@ -90,13 +94,39 @@ namespace UnityEngine
 
         internal abstract void GetBounds(out Vector3 min, out Vector3 max);
 
+        // True if the boxes overlap anywhere on the path the bodies travelled in this physics step.
         internal bool Overlaps(Collider other)
         {
             GetBounds(out var aMin, out var aMax);
             other.GetBounds(out var bMin, out var bMax);
-            return aMin.x <= bMax.x && aMax.x >= bMin.x
-                && aMin.y <= bMax.y && aMax.y >= bMin.y
-                && aMin.z <= bMax.z && aMax.z >= bMin.z;
+            var move = Moved() - other.Moved();
+            var enter = 0f;
+            var exit = 1f;
+            Sweep(aMin.x - bMax.x, aMax.x - bMin.x, move.x, ref enter, ref exit);
+            Sweep(aMin.y - bMax.y, aMax.y - bMin.y, move.y, ref enter, ref exit);
+            Sweep(aMin.z - bMax.z, aMax.z - bMin.z, move.z, ref enter, ref exit);
+            return enter <= exit;
+        }
+
+        private Vector3 Moved()
+        {
+            var rigid = attachedRigidbody;
+            return rigid == null ? Vector3.zero : rigid.moved;
+        }
+
+        // Narrows [enter, exit], the share s of the step back in time, to where low <= move * s <= high on one axis.
+        private static void Sweep(float low, float high, float move, ref float enter, ref float exit)
+        {
+            if (move == 0f)
+            {
+                if (low > 0f || high < 0f)
+                {
+                    exit = -1f;
+                }
+                return;
+            }
+            enter = Mathf.Max(enter, Mathf.Min(low / move, high / move));
+            exit = Mathf.Min(exit, Mathf.Max(low / move, high / move));
         }
     }
 
