@@ -154,6 +154,9 @@ namespace BadmintonExample
                 var agentType = FindField(type, "agent1")?.FieldType ?? FindField(type, "agentPlayer1").FieldType;
                 scene.AddPlayer(agentType, sizes);
                 scene.AddPlayer(agentType, sizes);
+                // Rally serves start between the net and the other player, high enough to fly over the receiver's resting racket.
+                scene.Players[0].SpawnArea.transform.localPosition = new Vector3(0f, 2.1f, 2.2f);
+                scene.Players[1].SpawnArea.transform.localPosition = new Vector3(0f, 2.1f, -2.2f);
                 scene.Manager = new GameObject(type.Name).AddComponent(type);
                 scene.Manager.transform.parent = scene.Root.transform;
             }

@@ -72,6 +72,19 @@ namespace BadmintonTests
             }
         }
 
+        [Theory]
+        [InlineData("Low_Level_Training.Lateral_Move_version12.RallyManager")]
+        [InlineData("Low_Level_Training.Rally.EnvironmentManager")]
+        [InlineData("Low_Level_Training.Rally_Translate.RallyManager")]
+        [InlineData("High_Level_Training.Rally_HRL_version1.RallyManager")]
+        [InlineData("High_Level_Training.Rally_Translate_Low_Level.RallyManager")]
+        public void ServesPassBothStillRacketsUntouched(string manager)
+        {
+            var scene = new TestScene(manager, BehaviorType.HeuristicOnly, seed: 7);
+            var shuttle = scene.Scene.Shuttle.GetComponent<Shuttle>();
+            scene.RunUntil(() => shuttle.Hit || scene.Agent.Episodes.Count >= 40, "40 serves", 8000);
+            Assert.False(shuttle.Hit);
+        }
 
         [Fact]
         public void RallyEnvironmentEndsTheOpponentsEpisodeOnEachHitAndRewardsALandingInCourt()
