@@ -433,7 +433,7 @@ namespace BadmintonExample
                 case "originTransform":
                     return player.Side.transform;
                 case "racketHeadTransform":
-                    return owner.transform.Children.First(c => c.name == "RacketHead");
+                    return owner.transform.Find("RacketHead");
                 case "shuttleTransform":
                     return Shuttle?.transform ?? GetShuttle(typeof(Shuttle)).transform;
                 case "jointTransform":

@@ -26,7 +26,7 @@ namespace BadmintonTests
                 Input.SetKey(KeyCode.Space, true);
                 scene.Tick();
                 Input.SetKey(KeyCode.Space, false);
-                Assert.Equal(999, plot.transform.Children.Count);
+                Assert.Equal(999, plot.transform.Cast<Transform>().Count());
                 Assert.Contains($"in court ratio : {499f / 999f} (999 points)", scene.Log);
             }
 
@@ -43,7 +43,7 @@ namespace BadmintonTests
             Assert.True(court);
             Assert.Equal(1000, plot.GetPositionsCount());
             Assert.Equal(0.5f, plot.GetIn_DistRatio(), 4);
-            var markers = plot.transform.Children;
+            var markers = plot.transform.Cast<Transform>().ToList();
             Assert.Equal(1000, markers.Count);
             Assert.Equal(500, markers.Count(m => m.name == "DropPoint_In"));
             Assert.Equal(ground, markers[999].position);

@@ -52,7 +52,7 @@ namespace UnityEngine
             {
                 return own;
             }
-            foreach (var child in transform.Children)
+            foreach (Transform child in transform)
             {
                 var found = child.gameObject.GetComponentInChildren<T>();
                 if (found != null)

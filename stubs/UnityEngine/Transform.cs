@@ -1,9 +1,10 @@
 // Stand-in for Unity's Transform (UnityEngine): local values, world values through the parent chain.
+using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component
+    public class Transform : Component, IEnumerable
     {
         private Transform parentTransform;
         private readonly List<Transform> children = new List<Transform>();
@@ -11,7 +12,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public IReadOnlyList<Transform> Children => children;
 
         public Transform parent
         {
@@ -53,5 +53,9 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void Translate(float x, float y, float z) => position += rotation * new Vector3(x, y, z);
+
+        public Transform Find(string n) => children.Find(child => child.name == n);
+
+        public IEnumerator GetEnumerator() => children.GetEnumerator();
     }
 }
