@@ -62,7 +62,7 @@ namespace BadmintonTests
                     break;
                 default:
                     Assert.Equal(1f, hitReward, 4);
-                    Assert.Equal(2f, landingReward, 4);
+                    Assert.Equal(1f, landingReward, 4);
                     break;
             }
 

@@ -124,10 +124,6 @@ namespace Badminton_Shrink
         {
             if (shuttle.transform.position.y < 0f)
             {
-                if (shuttle.ReachOpponentCourt && !shuttle.PassNet)
-                {
-                    AddReward(1.0f);
-                }
                 OnEpisodeEnd();
             }
         }

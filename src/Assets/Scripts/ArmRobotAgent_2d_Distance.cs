@@ -121,7 +121,7 @@ namespace Badminton_Shrink
                 var rightInput = Gamepad.current.rightStick.ReadValue();
                 continuous_actions[1] = rightInput.x;
 
-                continuous_actions[2] = rightInput.x;
+                continuous_actions[2] = rightInput.y;
             }
         }
 
