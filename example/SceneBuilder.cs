@@ -144,6 +144,11 @@ namespace BadmintonExample
             if (typeof(Agent).IsAssignableFrom(type))
             {
                 scene.AddPlayer(type, sizes);
+                if (type.Namespace == "Experiment_LocateArm")
+                {
+                    // The arm stands where its own episode start puts it, so its body parts start and reset there.
+                    scene.Players[0].Agent.transform.localPosition = new Vector3(0f, 0.75f, 0f);
+                }
                 if (FindField(type, "opponent") != null)
                 {
                     scene.AddPlayer(type, sizes);

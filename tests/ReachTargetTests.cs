@@ -12,7 +12,9 @@ namespace BadmintonTests
             var scene = new TestScene("Experiment_LocateArm.BadmintonAgent");
             var player = scene.Scene.Players[0];
             var target = player.Target.transform;
+            var hand = player.BodyParts["handR"].transform;
             scene.Tick();
+            var rest = hand.position;
 
             var offset = target.localPosition - new Vector3(0.7f, 1.35f, 0.2f);
             Assert.InRange(Mathf.Abs(offset.x), 0f, 0.2f);
@@ -20,17 +22,21 @@ namespace BadmintonTests
             Assert.InRange(Mathf.Abs(offset.z), 0f, 0.2f);
 
             var reached = target.position;
-            player.BodyParts["handR"].transform.position = reached + new Vector3(0.05f, 0f, 0f);
+            hand.position = reached + new Vector3(0.05f, 0f, 0f);
             Assert.Equal(1f, scene.RunToEpisodeEnd(scene.Agent));
+            Assert.Equal(rest, hand.position);
             var cube = player.Cube.transform;
             Assert.Equal(player.BodyParts["hips"].transform.position, cube.position);
             Assert.Equal(0f, cube.InverseTransformPoint(reached).x, 4);
             Assert.NotEqual(reached, target.position);
 
+            scene.Tick(100);
             Input.SetKey(KeyCode.Space, true);
             scene.Tick();
             Input.SetKey(KeyCode.Space, false);
             Assert.Equal(2, scene.Agent.Episodes.Count);
+            scene.RunToEpisodeEnd(scene.Agent);
+            Assert.Equal(250, scene.Agent.Episodes[2].Steps);
         }
 
         [Fact]

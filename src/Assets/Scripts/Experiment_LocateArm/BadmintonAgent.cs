@@ -71,6 +71,13 @@ namespace Experiment_LocateArm
 
         public override void OnEpisodeBegin()
         {
+            t = 0f;
+
+            foreach (var bodyPart in m_JdController.bodyPartsDict.Values)
+            {
+                bodyPart.Reset(bodyPart);
+            }
+
             UpdateOrientationObjects();
 
             SetResetParameters();
