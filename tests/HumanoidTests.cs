@@ -35,10 +35,12 @@ namespace BadmintonTests
 
         private static float Near(Landing l, float coef) => Mathf.Exp(-coef * (l.Ground - l.Target).sqrMagnitude);
 
-        // Serves (or drops) the shuttle, swings the racket on its path and runs to the landing.
+        // Serves (or drops) the shuttle, swings the racket on its path and runs to the landing, in a training area
+        // placed off the world origin as a scene of several areas has them.
         private static (TestScene Scene, Landing Landing, float Reward) HitAndLand(string environment, Vector3 swing)
         {
             var scene = new TestScene(environment);
+            scene.Scene.Root.transform.position = new Vector3(0f, 0f, -10f);
             var shuttle = scene.Scene.Shuttle.GetComponent<MonoBehaviour>();
             var racket = scene.Scene.Players[0].Racket;
             scene.Tick();
@@ -137,11 +139,10 @@ namespace BadmintonTests
             switch (environment.Split('.')[environment.Split('.').Length - 2])
             {
                 case "Lateral_Move_version9":
-                    var near = Mathf.Exp(-0.1f * (l.Ground - scene.Scene.Players[0].Target.transform.position).sqrMagnitude);
-                    expected = (0.25f + 0.25f * Direction(l.HitVelocity) + (l.Court ? 0.5f : 0f)) * 0.5f + 0.5f * near;
+                    expected = (0.25f + 0.25f * Direction(l.HitVelocity) + (l.Court ? 0.5f : 0f)) * 0.5f + 0.5f * Near(l, 0.1f);
                     break;
                 case "Lateral_Move_version13":
-                    expected = 0.25f + 0.25f * Direction(l.HitVelocity) + (l.Position.z > 0.1f ? 0.5f : 0f);
+                    expected = 0.25f + 0.25f * Direction(l.HitVelocity) + (scene.Scene.Players[0].Side.transform.InverseTransformPoint(l.Position).z > 0.1f ? 0.5f : 0f);
                     break;
                 case "Lateral_Move_version14":
                     var cos = Vector3.Dot(l.HitVelocity, l.TargetVelocity) / (l.HitVelocity.magnitude * l.TargetVelocity.magnitude);

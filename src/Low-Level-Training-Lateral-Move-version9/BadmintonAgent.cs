@@ -269,7 +269,7 @@ namespace Low_Level_Training.Lateral_Move_version9
 
                     AddReward((hitReward + hitVelocityReward * 0.25f + courtReward) * 0.5f);
 
-                    float targetReward = GetRewardFromDistance(shuttle.groundHitPos, targetTransform.position, DistanceCalcMode.Exponential);
+                    float targetReward = GetRewardFromDistance(shuttle.groundHitPos, targetTransform.localPosition, DistanceCalcMode.Exponential);
 
                     AddReward(targetReward * 0.5f);
 

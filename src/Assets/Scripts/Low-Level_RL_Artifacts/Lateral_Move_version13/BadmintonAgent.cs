@@ -324,7 +324,7 @@ namespace Low_Level_Training.Lateral_Move_version13
                     float hitVelReward = RewardCalculator.GetRewardFromHitVelocityDirection(racket.HitVelocity);
                     AddReward(0.25f * hitVelReward);
 
-                    if (originTransform.TransformPoint(shuttle.transform.position).z > 0.1f)
+                    if (originTransform.InverseTransformPoint(shuttle.transform.position).z > 0.1f)
                     {
                         AddReward(0.5f);
                     }
