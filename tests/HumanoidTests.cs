@@ -170,18 +170,27 @@ namespace BadmintonTests
         public void TranslatorHitIsRewardedForMatchingTheTargetVelocity(string environment)
         {
             var (scene, l, reward) = HitAndLand(environment, new Vector3(0.5f, 1.2f, 1.4f));
+            float Rule(Vector3 hit, Vector3 target)
+            {
+                var cos = Vector3.Dot(hit, target) / (hit.magnitude * target.magnitude);
+                var magnitude = Mathf.Exp(-1.5f * Mathf.Abs(hit.magnitude - target.magnitude));
+                return environment.Contains("version9")
+                    ? Mathf.Exp(-0.1f * (hit - target).sqrMagnitude)
+                    : 0.5f * ((cos < 0f ? 0f : 1f - Mathf.Sqrt(1f - cos * cos)) + magnitude);
+            }
 
             Assert.True(l.Hit);
             Assert.NotEqual(Vector3.zero, l.TargetVelocity);
-            var cos = Vector3.Dot(l.HitVelocity, l.TargetVelocity) / (l.HitVelocity.magnitude * l.TargetVelocity.magnitude);
-            var magnitude = Mathf.Exp(-1.5f * Mathf.Abs(l.HitVelocity.magnitude - l.TargetVelocity.magnitude));
-            var expected = environment.Contains("version9")
-                ? Mathf.Exp(-0.1f * (l.HitVelocity - l.TargetVelocity).sqrMagnitude)
-                : 0.5f * (1f - Mathf.Sqrt(1f - cos * cos) + magnitude);
-            Assert.Equal(expected, reward, 4);
+            Assert.Equal(Rule(l.HitVelocity, l.TargetVelocity), reward, 4);
 
             Assert.False(scene.Scene.Shuttle.GetComponent<Shuttle>().Hit);
             Assert.Equal(0f, scene.RunToEpisodeEnd(scene.Agent));
+
+            scene.RunUntil(() => scene.Shuttle.localPosition.z < -1.5f && scene.Shuttle.localPosition.y < 2.3f, "the next shuttle reaching the agent");
+            var goal = (Vector3)scene.Agent.GetType().GetField("targetVelocity", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scene.Agent);
+            var backward = -2f * goal.normalized;
+            scene.Swing(0, backward);
+            Assert.Equal(Rule(backward, goal), scene.RunToEpisodeEnd(scene.Agent), 4);
         }
 
 

@@ -144,7 +144,7 @@ namespace Low_Level_Training.Translate_version4
             float randomX = Random.Range(-spawnArea.localScale.x * 0.5f, spawnArea.localScale.x * 0.5f);
             float randomZ = Random.Range(-spawnArea.localScale.z * 0.5f, spawnArea.localScale.z * 0.5f);
             Vector3 randomPosition = new Vector3(randomX, 0f, randomZ);
-            shuttle.transform.localPosition = spawnArea.localPosition;
+            shuttle.transform.localPosition = spawnArea.localPosition + randomPosition;
             shuttle.Initialize();
 
             float theta = Random.Range(45f, 60f);
@@ -284,7 +284,7 @@ namespace Low_Level_Training.Translate_version4
         }
         float GetRewardFromCosSim(float cosSim)
         {
-            return (-1f) * Mathf.Sqrt(1 - cosSim * cosSim) + 1f;
+            return cosSim < 0f ? 0f : (-1f) * Mathf.Sqrt(1 - cosSim * cosSim) + 1f;
         }
         float GetMagnitudeSimReward(float dif)
         {

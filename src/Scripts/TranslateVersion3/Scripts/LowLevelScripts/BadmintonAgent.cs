@@ -134,7 +134,7 @@ namespace Low_Level_Training.Translate_version3
         {
             float randomX = Random.Range(-spawnArea.localScale.x / 2f, spawnArea.localScale.x / 2f);
             float randomZ = Random.Range(-spawnArea.localScale.z / 2f, spawnArea.localScale.z / 2f);
-            shuttle.transform.localPosition = spawnArea.localPosition;
+            shuttle.transform.localPosition = spawnArea.localPosition + new Vector3(randomX, 0f, randomZ);
             shuttle.Initialize();
 
             // Apply random tilt 
@@ -271,7 +271,7 @@ namespace Low_Level_Training.Translate_version3
 
         private float GetRewardFromCosSim(float cosSim)
         {
-            return -1f * Mathf.Sqrt(1f - cosSim * cosSim) + 1f;
+            return cosSim < 0f ? 0f : -1f * Mathf.Sqrt(1f - cosSim * cosSim) + 1f;
         }
 
         private float GetMagnitudeSimReward(float dif)
