@@ -10,14 +10,15 @@ namespace BadmintonTests
     {
         // Plays one rally: the player on whose side the shuttle comes swings it back, for the given number of hits,
         // then runs to the step that ends the first agent's episode. Returns each agent's reward on that step,
-        // less the reward one ordinary step gives it, and the first racket's hit velocity and the court flag.
-        private static (float[] Rewards, Vector3 HitVelocity, bool Court) Rally(TestScene scene, int hits)
+        // less the reward one ordinary step gives it, the last hitter, its racket's hit velocity and the court flag.
+        private static (float[] Rewards, int Hitter, Vector3 HitVelocity, bool Court) Rally(TestScene scene, int hits)
         {
+            var player = 0;
             for (var hit = 0; hit < hits; hit++)
             {
                 scene.RunUntil(() => Mathf.Abs(scene.Shuttle.position.z) > 2f && scene.Shuttle.position.y < 5f
                     && Mathf.Sign(scene.ShuttleRigid.velocity.z) == Mathf.Sign(scene.Shuttle.position.z), "the shuttle reaching a player");
-                var player = scene.Shuttle.position.z < 0f ? 0 : 1;
+                player = scene.Shuttle.position.z < 0f ? 0 : 1;
                 scene.Swing(player, new Vector3(0f, 1.4f, player == 0 ? 1.8f : -1.8f));
             }
 
@@ -26,7 +27,7 @@ namespace BadmintonTests
             var before = agents.Select(a => a.GetCumulativeReward()).ToArray();
             scene.Tick();
             var step = agents.Select((a, i) => a.GetCumulativeReward() - before[i]).ToArray();
-            var racket = scene.Scene.Players[0].Racket;
+            var racket = scene.Scene.Players[player].Racket;
             var hitVelocity = Vector3.zero;
             var last = Vector3.zero;
             for (var i = 0; i < 3000 && agents[0].Episodes.Count == ended[0]; i++)
@@ -41,7 +42,7 @@ namespace BadmintonTests
                 throw new XunitException("the rally did not end both agents' episodes once");
             }
             var rewards = agents.Select((a, i) => a.Episodes.Last().Reward - before[i] - step[i]).ToArray();
-            return (rewards, hitVelocity, last.z > 0f && last.z < 6.7f);
+            return (rewards, player, hitVelocity, last.z > 0f && last.z < 6.7f);
         }
 
         [Theory]
@@ -56,13 +57,13 @@ namespace BadmintonTests
 
             foreach (var hits in new[] { 2, 1, 1 })
             {
-                var (rewards, hitVelocity, court) = Rally(scene, hits);
+                var (rewards, hitter, hitVelocity, court) = Rally(scene, hits);
 
                 if (manager.Contains("Translate_Low_Level"))
                 {
                     var direction = (hitVelocity.y > 0f ? 0.5f : 0f) + (hitVelocity.z > 0f ? 0.5f : 0f);
-                    Assert.Equal(0.25f + 0.25f * direction + (court ? 0.5f : 0f), rewards[0], 4);
-                    Assert.Equal(0f, rewards[1], 4);
+                    Assert.Equal(0.25f + 0.25f * direction + (court ? 0.5f : 0f), rewards[hitter], 4);
+                    Assert.Equal(0f, rewards[1 - hitter], 4);
                 }
                 else
                 {

@@ -31,6 +31,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
             if (other.CompareTag("Shuttle"))
             {
                 HitVelocity = rigid.velocity;
+                _rallyManager.CurrentRacket = this;
                 other.GetComponent<Shuttle>().Hit = true;
                 
                 var shootingDirection = rigid.velocity.normalized;

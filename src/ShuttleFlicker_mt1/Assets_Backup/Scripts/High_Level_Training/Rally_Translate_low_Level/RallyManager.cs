@@ -52,7 +52,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
             if (shuttle.transform.localPosition.y < 0)
             {
                 var reward = GetLowLevelReward();
-                agent1.AddReward(reward);
+                (CurrentRacket == racket1 ? agent1 : agent2).AddReward(reward);
                 
                 agent1.EndEpisode();
                 agent2.EndEpisode();
@@ -122,7 +122,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
             if (shuttle.Hit == true)
             {
                 reward1 = 0.25f;
-                reward2 = 0.25f * RewardCalculator.GetRewardFromHitVelocityDirection(racket1.HitVelocity);
+                reward2 = 0.25f * RewardCalculator.GetRewardFromHitVelocityDirection(CurrentRacket.HitVelocity);
                 if (shuttle.ReachOpponentCourt == true)
                 {
                     reward3 = 0.5f;
