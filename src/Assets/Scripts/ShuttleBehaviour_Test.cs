@@ -33,7 +33,7 @@ public class ShuttleBehaviour_Test : MonoBehaviour
             return;
         }
 
-        flyTime += Time.fixedDeltaTime;
+        flyTime += Time.deltaTime;
         rigid.velocity = GetSpeed(Mathf.Min(flyTime, slowTime), InitialSpeed) * rigid.velocity.normalized;
     }
 

@@ -50,7 +50,7 @@ namespace Badminton_Shrink
         // Update is called once per frame
         void Update()
         {
-            FlyTime += Time.fixedDeltaTime;
+            FlyTime += Time.deltaTime;
 
             if (FlyTime < slowTime)
             {
