@@ -331,6 +331,7 @@ namespace Low_Level_Training.Rover_Locate_Arm
 			oldSpineVelocity = spineVelocity;
 			oldArmVelocity = armVelocity;
 			oldLowerArmVelocity = lowerArmVelocity;
+			oldPosition = orientationPos;
 
 			return -0.001f * (chestMovement + spineMovement + armMovement + lowerArmMovement + effectorMovement);
 		}
