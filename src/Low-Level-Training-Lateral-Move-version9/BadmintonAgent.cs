@@ -275,7 +275,7 @@ namespace Low_Level_Training.Lateral_Move_version9
 
                     Debug.Log(GetCumulativeReward());
 
-                    if(evaluated && distributionPlot.GetPositionsCount() <= 1000)
+                    if(evaluated && distributionPlot.GetPositionsCount() < 1000)
                     {
                         distributionPlot.AddPosition(shuttle.groundHitPos, shuttle.ReachOpponentCourt);
 

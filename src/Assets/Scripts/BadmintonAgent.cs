@@ -249,7 +249,7 @@ namespace Low_Level_Training.Rally
                         AddReward(distReward * 0.75f);
                     }
 
-                    if (evaluated && distributionPlot.GetPositionsCount() <= 1000)
+                    if (evaluated && distributionPlot.GetPositionsCount() < 1000)
                     {
                         distributionPlot.AddPosition(shuttle.groundHitPos, shuttle.ReachOpponentCourt);
 

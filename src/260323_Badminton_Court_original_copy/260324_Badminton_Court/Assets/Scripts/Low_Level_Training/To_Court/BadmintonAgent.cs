@@ -225,7 +225,7 @@ namespace Low_Level_Training.To_Court
                         AddReward(0.5f); // bonus shot reduce randomness
                     }
 
-                    if (evaluated && distributionPlot.GetPositionsCount() <= 1000)
+                    if (evaluated && distributionPlot.GetPositionsCount() < 1000)
                     {
                         distributionPlot.AddPosition(shuttle.groundHitPos, shuttle.ReachOpponentCourt);
 

@@ -277,7 +277,7 @@ namespace Low_Level_Training.To_Court_Wrist
 
                     Debug.Log(GetCumulativeReward());
 
-                    if (evaluated && distributionPlot.GetPositionsCount() <= 1000)
+                    if (evaluated && distributionPlot.GetPositionsCount() < 1000)
                     {
                         distributionPlot.AddPosition(shuttle.groundHitPos, shuttle.ReachOpponentCourt);
 
