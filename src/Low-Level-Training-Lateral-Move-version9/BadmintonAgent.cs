@@ -127,7 +127,7 @@ namespace Low_Level_Training.Lateral_Move_version9
             Vector3 shootPowerRatio = new Vector3(shootPowerRatio_X, shootPowerRatio_Y, -3f).normalized;
 
             Vector3 shootDirection = shuttle.transform.parent.TransformDirection(shootPowerRatio);
-            (shuttle as ShuttleBehaviour_Test).ShootOnStart(shootDirection * 15f);
+            shuttle.ShootOnStart(shootDirection * 15f);
         }
 
         private void RandomizeTarget()

@@ -152,7 +152,7 @@ namespace Low_Level_Training.Rally
             Vector3 hitDirCurve = new Vector3(0, 1, -3).normalized;
 
 
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(m_OrientationCube.transform.TransformDirection(hitDirCurve) * 15f);
+            shuttle.ShootOnStart(m_OrientationCube.transform.TransformDirection(hitDirCurve) * 15f);
         }
 
         public void CollectObservationBodyPart(BodyPart bp, VectorSensor sensor)

@@ -157,7 +157,7 @@ namespace Low_Level_Training.Translate_version4
 
             //local direction to world
             Vector3 shootDirection = originTransform.TransformDirection(new Vector3(randomVel_x, randomVel_y, -randomVel_z).normalized);
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(shootDirection * 15.0f);
+            shuttle.ShootOnStart(shootDirection * 15.0f);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Low_Level_Training.Translate_version4
         }
         float GetMagnitudeSimReward(float dif)
         {
-            return (float)(Mathf.Exp(-1.5f * dif));
+            return Mathf.Exp(-1.5f * dif);
         }
 
         private float GetRewardFromDistance(Vector3 targetPosition, Vector3 endEffectorPosition, DistanceCalcMode mode = DistanceCalcMode.Linear)

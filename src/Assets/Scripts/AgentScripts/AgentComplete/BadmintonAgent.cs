@@ -174,7 +174,7 @@ namespace Low_Level_Training.Rally_Translate
 
             Vector3 worldHitDirCurve = shuttle.transform.parent.TransformDirection(hitDirCurve);
 
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(worldHitDirCurve * 15f);
+            shuttle.ShootOnStart(worldHitDirCurve * 15f);
         }
 
 

@@ -101,7 +101,7 @@ namespace Low_Level_Training.Rally_Translate
             Vector3 hitDirCurve = new Vector3(randomDegree, randomDegree_y, -3f).normalized;
 
 
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(hitDirCurve * 15f);
+            shuttle.ShootOnStart(hitDirCurve * 15f);
         }
     }
 }

@@ -140,7 +140,7 @@ namespace Low_Level_Training.Lateral_Move_version14
             float randVx = UnityEngine.Random.Range(-0.5f, 0.5f);
             float randVy = UnityEngine.Random.Range(1f, 3f);
             Vector3 shootDir = originTransform.TransformDirection(new Vector3(randVx, randVy, -3f).normalized);
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(shootDir * 15f);
+            shuttle.ShootOnStart(shootDir * 15f);
         }
 
         void RandomizeTarget()

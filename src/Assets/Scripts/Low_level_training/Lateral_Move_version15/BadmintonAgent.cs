@@ -137,7 +137,7 @@ namespace Low_Level_Training.Lateral_Move_version15
             float randVx = UnityEngine.Random.Range(-0.5f, 0.5f);
             float randVy = UnityEngine.Random.Range(2f, 3f);
             Vector3 shootDir = originTransform.TransformDirection(new Vector3(randVx, randVy, -3f).normalized);
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(shootDir * 15f);
+            shuttle.ShootOnStart(shootDir * 15f);
         }
         
         public void CollectObservationBodyPart(BodyPart bp, VectorSensor sensor)

@@ -149,7 +149,7 @@ namespace Low_Level_Training.Translate_version3
             float z = r * Mathf.Sin(theta * Mathf.Deg2Rad) * Mathf.Sin(phi * Mathf.Deg2Rad);
 
             Vector3 shuttleDirection = originTransform.TransformDirection(new Vector3(z, y, -x).normalized);
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(shuttleDirection * 15f);
+            shuttle.ShootOnStart(shuttleDirection * 15f);
         }
 
         public void CollectObservationBodyPart(BodyPart bp, VectorSensor sensor)

@@ -130,7 +130,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
             Vector3 normalizedDirection = new Vector3(shootDirection_x, shootDirection_y, -3f).normalized;
             
             Vector3 worldDirection = shuttle.transform.parent.TransformDirection(normalizedDirection);
-            (shuttle as ShuttleBehaviour_Test).ShootOnStart(worldDirection * 15f);
+            shuttle.ShootOnStart(worldDirection * 15f);
         }
         
         public void CollectObservationBodyPart(BodyPart bp, VectorSensor sensor)

@@ -89,7 +89,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
                 float shootDirection_y = UnityEngine.Random.Range(1f, 3f); 
             
                 Vector3 shootDirection = agent1.OriginTransform.TransformDirection(new Vector3(shootDirection_x, shootDirection_y, -3).normalized);
-                (shuttle as ShuttleBehaviour_Test).ShootOnStart(shootDirection * 15f);   
+                shuttle.ShootOnStart(shootDirection * 15f);   
             }
             else
             {
@@ -109,7 +109,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
             
                 Vector3 shootDirection = agent2.OriginTransform.TransformDirection(new Vector3(shootDirection_x, shootDirection_y, -3).normalized);
                 
-                (shuttle as ShuttleBehaviour_Test).ShootOnStart(shootDirection * 15f); 
+                shuttle.ShootOnStart(shootDirection * 15f); 
             }
         }
 

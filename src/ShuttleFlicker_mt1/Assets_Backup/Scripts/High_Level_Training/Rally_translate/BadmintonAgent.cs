@@ -127,7 +127,7 @@ namespace High_Level_Training.Rally_HRL_version1
             float shootDirection_y = Random.Range(2f, 3f);
             
             Vector3 worldDirection = originTransform.TransformDirection(new Vector3(shootDirection_x, shootDirection_y, -3).normalized);
-            (shuttle as ShuttleBehaviour_Test).ShootOnStart(worldDirection * 15f);
+            shuttle.ShootOnStart(worldDirection * 15f);
         }
         
         public void CollectObservationBodyPart(BodyPart bp, VectorSensor sensor)

@@ -123,7 +123,7 @@ namespace Low_Level_Training.To_Court
 
             shuttle.Initialize();
 
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(new Vector3(0, 1, -3f).normalized * 15);
+            shuttle.ShootOnStart(new Vector3(0, 1, -3f).normalized * 15);
         }
 
         public void CollectObservationBodyPart(BodyPart bp, VectorSensor sensor)

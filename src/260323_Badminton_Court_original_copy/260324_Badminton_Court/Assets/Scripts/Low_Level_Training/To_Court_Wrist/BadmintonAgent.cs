@@ -147,7 +147,7 @@ namespace Low_Level_Training.To_Court_Wrist
             shuttle.Initialize();
 
             Vector3 direction = shuttle.transform.parent.TransformDirection(new Vector3(0f, 1f, -3f).normalized);
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(direction * 15);
+            shuttle.ShootOnStart(direction * 15);
         }
 
         void RandomizeTarget()

@@ -153,7 +153,7 @@ namespace Low_Level_Training.Lateral_Move.Rigid {
             /// 랜덤한 x 방향으로의 속도 부여
             float randomDirX = UnityEngine.Random.Range(-0.5f, 0.5f);
             Vector3 dir = originTransform.TransformDirection(new Vector3(randomDirX, 1, -3).normalized);
-            ((ShuttleBehaviour_Test)shuttle).ShootOnStart(dir * 15);
+            shuttle.ShootOnStart(dir * 15);
         }
         
         /// <summary>
