@@ -67,7 +67,7 @@ namespace Low_Level_Training.Rally
         // Start is called before the first frame update
         void Start()
         {
-            this.stopLoop = this.GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly ? true : false;
+            this.stopLoop = this.GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly;
 
             targetPosition = new Vector3(
                 targetTransform.localPosition.x, 

@@ -217,8 +217,7 @@ namespace Low_Level_Training.Translate_version4
             var shuttleLocalX = originTransform.InverseTransformDirection(shuttle.transform.position).x;
             var racketLocalX = originTransform.InverseTransformDirection(racket.transform.position).x;
 
-            var x_movef = continuousActions[0];
-            if (x_movef != 0 && Mathf.Sign(x_movef) == Mathf.Sign(shuttleLocalX - racketLocalX) && !shuttle.Hit)
+            if (x_move != 0 && Mathf.Sign(x_move) == Mathf.Sign(shuttleLocalX - racketLocalX) && !shuttle.Hit)
             {
                 AddReward(0.001f);
             }

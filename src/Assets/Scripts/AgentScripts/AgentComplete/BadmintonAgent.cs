@@ -84,7 +84,7 @@ namespace Low_Level_Training.Rally_Translate
         // Start is called before the first frame update
         void Start()
         {
-            this.stopLoop = this.GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly ? true : false;
+            this.stopLoop = this.GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly;
 
             targetPosition = new Vector3(
                 targetTransform.localPosition.x,
@@ -286,9 +286,6 @@ namespace Low_Level_Training.Rally_Translate
             {
                 AddReward(GetPenaltyFromJointMovement());
             }
-
-
-            float shuttleHeight = shuttle.transform.localPosition.y;
         }
 
 

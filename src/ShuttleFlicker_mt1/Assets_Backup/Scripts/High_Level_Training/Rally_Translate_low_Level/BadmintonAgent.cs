@@ -61,7 +61,7 @@ namespace High_Level_Training.Rally_Translate_Low_Level
         [SerializeField] private bool stopLoop;
         private void Start()
         {
-            stopLoop = GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly ? true : false;
+            stopLoop = GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly;
             targetPosition = new Vector3(targetTransform.localPosition.x, 0f, targetTransform.localPosition.z);
             hipRigid.maxLinearVelocity = 5f;
         }
