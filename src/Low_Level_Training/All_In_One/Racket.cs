@@ -34,7 +34,7 @@ namespace Low_Level_Training.All_In_One
             {
                 HitVelocity = rigid.velocity;
                 Debug.Log($"Hit Velocity : {HitVelocity}");
-                other.attachedRigidbody.AddForce(rigid.velocity * 5, ForceMode.Impulse);
+                other.attachedRigidbody.AddForce(rigid.velocity * hitPower, ForceMode.Impulse);
             }
         }
 
