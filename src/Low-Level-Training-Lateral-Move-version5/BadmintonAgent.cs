@@ -193,10 +193,10 @@ namespace Low_Level_Training.Lateral_Move_version5
             hips.transform.Translate(x * maxSpeed * Time.deltaTime, 0f, 0f);
 
             // implement direction reward
-            float relativeRacketToShuttlePosX = originTransform.InverseTransformDirection(shuttle.transform.position).x;
-            float relativeAgentToRacketPosX = originTransform.InverseTransformDirection(racket.transform.position).x;
+            float shuttlePosX = originTransform.InverseTransformDirection(shuttle.transform.position).x;
+            float racketPosX = originTransform.InverseTransformDirection(racket.transform.position).x;
 
-            if (continuousActions[i] != 0 && Mathf.Sign(continuousActions[i]) == Mathf.Sign(relativeRacketToShuttlePosX - relativeAgentToRacketPosX) && !shuttle.Hit)
+            if (continuousActions[i] != 0 && Mathf.Sign(continuousActions[i]) == Mathf.Sign(shuttlePosX - racketPosX) && !shuttle.Hit)
             {
                 AddReward(0.001f);
             }

@@ -256,10 +256,10 @@ namespace Low_Level_Training.Lateral_Move_version13
             float moveX = continuousActions[++i];
             moveX = Mathf.Clamp(moveX, -1f, 1f);
             this.hips.transform.Translate(moveX * maxSpeed * Time.deltaTime, 0f, 0f);
-            float playerPos_x = originTransform.InverseTransformDirection(shuttle.transform.position).x;
+            float shuttlePos_x = originTransform.InverseTransformDirection(shuttle.transform.position).x;
             float racketPos_x = originTransform.InverseTransformDirection(racket.transform.position).x;
 
-            if (continuousActions[i] != 0f && Mathf.Sign(continuousActions[i]) == Mathf.Sign(playerPos_x - racketPos_x) && !shuttle.Hit)
+            if (continuousActions[i] != 0f && Mathf.Sign(continuousActions[i]) == Mathf.Sign(shuttlePos_x - racketPos_x) && !shuttle.Hit)
             {
                 AddReward(0.001f);
             }

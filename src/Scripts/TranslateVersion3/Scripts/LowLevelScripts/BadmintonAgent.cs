@@ -207,9 +207,9 @@ namespace Low_Level_Training.Translate_version3
             hips.transform.localPosition = new Vector3(clampedX, 0.9f, clampedZ);
 
             float shuttleX = originTransform.InverseTransformDirection(shuttle.transform.position).x;
-            float handX = originTransform.InverseTransformDirection(racket.transform.position).x;
+            float racketX = originTransform.InverseTransformDirection(racket.transform.position).x;
 
-            if (continuousActions[0] != 0 && Mathf.Sign(continuousActions[0]) == Mathf.Sign(shuttleX - handX) && !shuttle.Hit)
+            if (continuousActions[0] != 0 && Mathf.Sign(continuousActions[0]) == Mathf.Sign(shuttleX - racketX) && !shuttle.Hit)
             {
                 AddReward(0.001f);
             }
