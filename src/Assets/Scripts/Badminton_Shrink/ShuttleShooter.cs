@@ -29,7 +29,7 @@ namespace Badminton_Shrink
         {
             shuttle.Initialize();
             var z = Random.Range(1f, 6f);
-            var x = Random.Range(1f, 1.5f);
+            var height = Random.Range(1f, 1.5f);
 
             var p = Mathf.InverseLerp(1f, 6f, z);
             var phi = Random.Range(Mathf.Lerp(phi_th_hi, phi_th_low, p), 60f);
@@ -40,11 +40,11 @@ namespace Badminton_Shrink
 
             if (positive)
             {
-                shuttle.transform.position = new Vector3(0f, x, z);
+                shuttle.transform.position = new Vector3(0f, height, z);
             }
             else
             {
-                shuttle.transform.position = new Vector3(0f, x, -z);
+                shuttle.transform.position = new Vector3(0f, height, -z);
             }
 
             var y = dist * Mathf.Sin(phi * Mathf.Deg2Rad);
@@ -65,7 +65,7 @@ namespace Badminton_Shrink
         public void ShootShuttle_2d_Fixed(bool positive)
         {
             var z = 4f;
-            var x = 1.25f;
+            var height = 1.25f;
 
             var phi = 50f;
 
@@ -74,11 +74,11 @@ namespace Badminton_Shrink
 
             if (positive)
             {
-                shuttle.transform.position = new Vector3(0f, x, z);
+                shuttle.transform.position = new Vector3(0f, height, z);
             }
             else
             {
-                shuttle.transform.position = new Vector3(0f, x, -z);
+                shuttle.transform.position = new Vector3(0f, height, -z);
             }
 
             var y = dist * Mathf.Sin(phi * Mathf.Deg2Rad);

@@ -106,11 +106,11 @@ namespace Low_Level_Training.To_Court_Wrist
 
             Debug.Log($"(theta, phi,r) = ({theta},{phi},{r})");
 
-            float x0 = r * Mathf.Cos(theta * Mathf.Deg2Rad);
+            float y0 = r * Mathf.Cos(theta * Mathf.Deg2Rad);
             float z0 = r * Mathf.Sin(theta * Mathf.Deg2Rad) * Mathf.Cos(phi * Mathf.Deg2Rad);
-            float y0 = r * Mathf.Sin(theta * Mathf.Deg2Rad) * Mathf.Sin(phi * Mathf.Deg2Rad);
+            float x0 = r * Mathf.Sin(theta * Mathf.Deg2Rad) * Mathf.Sin(phi * Mathf.Deg2Rad);
             
-            Debug.Log($"(x,y,z) = ({y0},{x0},{z0})");
+            Debug.Log($"(x,y,z) = ({x0},{y0},{z0})");
 
             foreach (var bodyPart in m_JdController.bodyPartsDict.Values)
             {
