@@ -39,9 +39,9 @@ namespace Low_Level_Training.All_In_One
             {
                 if(groundVfx == null || Hit) return;
 
-                var currentState = groundVfx.GetComponent<ParticleSystem>();
-                var mainState = currentState.main;
-                mainState.startColor = new Color(1, 0, 0);
+                var particles = groundVfx.GetComponent<ParticleSystem>();
+                var main = particles.main;
+                main.startColor = new Color(1, 0, 0);
                 groundVfx.GetComponent<ParticleSystem>().Play();
                 
                 Hit = true;
@@ -73,9 +73,9 @@ namespace Low_Level_Training.All_In_One
         {
             transform.localPosition = localSpace.transform.localPosition;
             rigid.velocity = Vector3.zero;
-            var currentState = groundVfx.GetComponent<ParticleSystem>();
-            var mainState = currentState.main;
-            mainState.startColor = new Color(1, 0, 0);
+            var particles = groundVfx.GetComponent<ParticleSystem>();
+            var main = particles.main;
+            main.startColor = new Color(1, 0, 0);
             groundVfx.GetComponent<ParticleSystem>().Play();
             Hit = false;
             PassNet = false;

@@ -24,17 +24,17 @@ namespace Low_Level_Training.Hit_Forward
             {
                 Hit = true;
                 if (shuttleVfx == null) return;
-                var currentState = shuttleVfx.GetComponent<ParticleSystem>();
-                var mainState = currentState.main;
-                mainState.startColor = new Color(1, 0, 0);
+                var particles = shuttleVfx.GetComponent<ParticleSystem>();
+                var main = particles.main;
+                main.startColor = new Color(1, 0, 0);
                 shuttleVfx.GetComponent<ParticleSystem>().Play();
             }
             if (other.CompareTag("Net"))
             {
                 if (shuttleVfx == null) return;
-                var currentState = shuttleVfx.GetComponent<ParticleSystem>();
-                var mainState = currentState.main;
-                mainState.startColor = new Color(1, 1, 0);
+                var particles = shuttleVfx.GetComponent<ParticleSystem>();
+                var main = particles.main;
+                main.startColor = new Color(1, 1, 0);
                 shuttleVfx.GetComponent<ParticleSystem>().Play();
             }
         }
